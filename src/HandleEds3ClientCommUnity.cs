@@ -101,13 +101,14 @@ public class HandleEds3ClientCommUnity : HandleEds3ClientComm {
 
         networkErrorCurrent = System.DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
-        // networkErrorLast is not refreshed after the first error. Every gap is measured from that
-        // first error, so errors more than 1000 ms after it reset the count.
+        // The gap is measured from the previous error, and a gap of MAX_ERROR_THRESHOLD ms or more
+        // resets the count.
         if ((networkErrorCurrent - networkErrorLast) >= MAX_ERROR_THRESHOLD) {
             networkErrorCount = 0;
         } else {
             networkErrorCount += 1;
         }
+        networkErrorLast = networkErrorCurrent;
 
         if (networkErrorCount > MAX_NETWORK_ERRORS && mainCntrl != null) {
             mainCntrl.AddMessage(this.mmwNetworkError);

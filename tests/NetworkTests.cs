@@ -134,4 +134,36 @@ public class NetworkTests {
         GameTests.Frames(20);
         GameTests.AssertMainMenu(mc);
     }
+
+    [Fact]
+    public void OnlyErrorsCloserThanTheThresholdReachTheConnectionProblem() {
+        foreach (long threshold in new long[] { 50, HandleEds3ClientCommUnity.MAX_ERROR_THRESHOLD }) {
+            MainCntrl mc = GameTests.StartGame(true, 0);
+            HandleEds3ClientCommUnity comm = new HandleEds3ClientCommUnity(mc);
+            long keep = HandleEds3ClientCommUnity.MAX_ERROR_THRESHOLD;
+            HandleEds3ClientCommUnity.MAX_ERROR_THRESHOLD = threshold;
+            for (int i = 0; i < 13; i++) {
+                comm.HandleNetworkError(new SocketException());
+                Thread.Sleep(100);
+            }
+            HandleEds3ClientCommUnity.MAX_ERROR_THRESHOLD = keep;
+            GameTests.Frames(1);
+            Assert.Equal(threshold > 100, mc.gameStateCurrent == MainCntrl.GameState.STATE_SERVER_CONNECTION_PROBLEM);
+        }
+    }
+
+    [Fact]
+    public void NewGameWithNoServerEndsOnTheErrorScreen() {
+        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        MainCntrl mc = GameTests.StartGame(true, port);
+        GameTests.Type(mc, "New Game");
+        Assert.True(GameTests.Until(() => mc.gameStateCurrent == MainCntrl.GameState.STATE_SERVER_CONNECTION_PROBLEM));
+        Assert.True(mc.menuNetworkError.gameObject.activeSelf);
+        GameTests.Type(mc, "Main Menu");
+        GameTests.Frames(20);
+        GameTests.AssertMainMenu(mc);
+    }
 }
