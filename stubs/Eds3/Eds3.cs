@@ -224,7 +224,6 @@ namespace com.elbedex.Eds3.unity {
         int GetId();
         int GetPlayerId();
         int GetTypeId();
-        int GetMode();
         float GetX();
         float GetY();
         float GetZ();
