@@ -178,7 +178,7 @@ namespace UnityEngine {
         /// Calls the named method after the delay in frame time.
         /// </summary>
         public void Invoke(string methodName, float time) {
-            Engine.invokes.Add(new KeyValuePair<MonoBehaviour, KeyValuePair<string, float>>(this, new KeyValuePair<string, float>(methodName, Time.time + time)));
+            Engine.invokes.Add((this, methodName, Time.time + time));
         }
     }
 
@@ -313,7 +313,7 @@ namespace UnityEngine {
     public static class Engine {
         internal static List<GameObject> objects = new List<GameObject>();
         internal static List<GameObject> doomed = new List<GameObject>();
-        internal static List<KeyValuePair<MonoBehaviour, KeyValuePair<string, float>>> invokes = new List<KeyValuePair<MonoBehaviour, KeyValuePair<string, float>>>();
+        internal static List<(MonoBehaviour mb, string method, float due)> invokes = new List<(MonoBehaviour mb, string method, float due)>();
         private static Dictionary<Collider, Vector3> lastPositions = new Dictionary<Collider, Vector3>();
         private static HashSet<KeyValuePair<Collider, Collider>> touching = new HashSet<KeyValuePair<Collider, Collider>>();
         private static Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
@@ -361,10 +361,10 @@ namespace UnityEngine {
                     }
                 }
             }
-            foreach (KeyValuePair<MonoBehaviour, KeyValuePair<string, float>> inv in invokes.FindAll(i => i.Value.Value <= Time.time)) {
+            foreach ((MonoBehaviour mb, string method, float due) inv in invokes.FindAll(i => i.due <= Time.time)) {
                 invokes.Remove(inv);
-                if (objects.Contains(inv.Key.gameObject)) {
-                    Call(inv.Key, inv.Value.Key);
+                if (objects.Contains(inv.mb.gameObject)) {
+                    Call(inv.mb, inv.method);
                 }
             }
             foreach (GameObject go in objects) {
