@@ -298,17 +298,15 @@ public class MainCntrl : MonoBehaviour {
                 continue;
             }
             GameObject go;
-            if (!others.TryGetValue(gow.GetId(), out go)) {
-                if (gow.GetTypeId() == TYPE_PLAYER_CHAR) {
-                    go = new GameObject("OtherPlayerChar_" + gow.GetPlayerId());
-                } else {
-                    go = (GameObject)Instantiate(bulletPrefab);
-                    go.transform.position = new Vector3(gow.GetX(), gow.GetY(), gow.GetZ());
-                    AddBulletToScene(bulletPrefab, go, false, gow.GetPlayerId(), go.AddComponent<GameObjectMarkerUnity>(), gow.GetId());
-                }
+            bool isNew = !others.TryGetValue(gow.GetId(), out go);
+            if (isNew) {
+                go = gow.GetTypeId() == TYPE_PLAYER_CHAR ? new GameObject("OtherPlayerChar_" + gow.GetPlayerId()) : (GameObject)Instantiate(bulletPrefab);
                 others[gow.GetId()] = go;
             }
             go.transform.position = new Vector3(gow.GetX(), gow.GetY(), gow.GetZ());
+            if (isNew && gow.GetTypeId() == TYPE_BULLET) {
+                AddBulletToScene(bulletPrefab, go, false, gow.GetPlayerId(), go.AddComponent<GameObjectMarkerUnity>(), gow.GetId());
+            }
         }
         foreach (int id in new List<int>(others.Keys)) {
             if (!inNet.ContainsKey(id)) {
