@@ -36,7 +36,7 @@ public class Destroyer : MonoBehaviour {
                     // the object passed below are still usable here.
                     Destroy(other.gameObject);
 
-                    if (gomu != null) {
+                    if (gomu != null && gomu.gowu != null) {
                         Utils.wr("Removing object from scene: " + gomu.gowu.GetId() + ", " + gomu.objName);
                     }
 

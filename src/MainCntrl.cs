@@ -249,6 +249,10 @@ public class MainCntrl : MonoBehaviour {
     }
 
     public void AddBulletToScene(GameObject prefab, GameObject bullet, bool network, int pId, GameObjectMarkerUnity gomu, int id) {
+        // A wall can destroy a bullet fired close to it before this message runs.
+        if (bullet == null) {
+            return;
+        }
         GameObjectWrapperUnity gowu = new GameObjectWrapperUnity(bullet, network, pId);
         gowu.SetTypeId(TYPE_BULLET);
         gowu.SetRigidbody(bullet.GetComponent<Rigidbody>());

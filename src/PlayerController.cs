@@ -215,7 +215,7 @@ public class PlayerController : MonoBehaviour
                 {
                     Destroy(other.gameObject);
                     this.mainCntrl.isHit = true;
-                    if (gomu != null)
+                    if (gomu != null && gomu.gowu != null)
                     {
                         Utils.wr("Removing object from scene: " + gomu.gowu.GetId());
                     }

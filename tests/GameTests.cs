@@ -115,6 +115,27 @@ public class GameTests {
     }
 
     [Fact]
+    public void ABulletFiredIntoANearWallLeavesNothingBehind() {
+        MainCntrl mc = InGame();
+        Type(mc, "Vertical 1");
+        Frames(35);
+        System.IO.TextWriter console = Console.Out;
+        System.IO.StringWriter log = new System.IO.StringWriter();
+        Console.SetOut(log);
+        try {
+            Type(mc, "Vertical 0", "K");
+            Frames(5);
+        } finally {
+            Console.SetOut(console);
+        }
+        Assert.Equal(1, mc.bulletsFired);
+        Assert.DoesNotContain("Exception", log.ToString());
+        GameObjectManager gom = mc.handleGom.GetGameObjectManager();
+        Assert.Equal(new[] { mc.playerCharGowu.GetId() }, gom.GetGameObjects().Keys);
+        Assert.Single(gom.GetNameToGameObjectId());
+    }
+
+    [Fact]
     public void ExitReturnsToAClearedMainMenu() {
         MainCntrl mc = InGame();
         GameObject player = mc.playerCharGowu.GetGO();
