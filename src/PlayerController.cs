@@ -63,7 +63,7 @@ public class PlayerController : MonoBehaviour
 
             // Counts as grounded at or below 0.0001 above the floor. Move directions are captured
             // only here, so while airborne the last grounded facing is used.
-            if (pos.y - MainCntrl.DEFAULT_FLOOR <= 0.0001f)
+            if (pos.y - MainCntrl.DEFAULT_FLOOR <= Constants.GP_ZERO)
             {
                 isJumping = false;
                 
@@ -81,18 +81,18 @@ public class PlayerController : MonoBehaviour
 
             // Dead zone: axis values within ±0.002 count as no input and clear both direction
             // flags.
-            if (tmp >= -0.002f && tmp <= 0.002f)
+            if (tmp >= -Constants.UI_ZERO && tmp <= Constants.UI_ZERO)
             {
                 isMovingForward = false;
                 isMovingBackward = false;
             }
             else
             {
-                if (tmp > 0.002f)
+                if (tmp > Constants.UI_ZERO)
                 {
                     isMovingForward = true;
                 }
-                else if (tmp < -0.002f)
+                else if (tmp < -Constants.UI_ZERO)
                 {
                     isMovingBackward = true;
                 }
@@ -118,18 +118,18 @@ public class PlayerController : MonoBehaviour
 
             tmp = Input.GetAxis("Horizontal");
 
-            if (tmp >= -0.002f && tmp <= 0.002f)
+            if (tmp >= -Constants.UI_ZERO && tmp <= Constants.UI_ZERO)
             {
                 isMovingLeft = false;
                 isMovingRight = false;
             }
             else
             {
-                if (tmp > 0.002f)
+                if (tmp > Constants.UI_ZERO)
                 {
                     isMovingRight = true;
                 }
-                else if (tmp < -0.002f)
+                else if (tmp < -Constants.UI_ZERO)
                 {
                     isMovingLeft = true;
                 }
@@ -152,7 +152,7 @@ public class PlayerController : MonoBehaviour
 
             tmp = Input.GetAxis("Rotate");
 
-            if (tmp >= -0.002f && tmp <= 0.002f)
+            if (tmp >= -Constants.UI_ZERO && tmp <= Constants.UI_ZERO)
             {
 
             }
@@ -169,7 +169,7 @@ public class PlayerController : MonoBehaviour
             
             tmp = Input.GetAxis("Mouse X");
 
-            if (tmp >= -0.002f && tmp <= 0.002f)
+            if (tmp >= -Constants.UI_ZERO && tmp <= Constants.UI_ZERO)
             {
 
             }
